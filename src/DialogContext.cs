@@ -1,0 +1,67 @@
+using Ixvidor.Avalonia.Internal;
+
+namespace Ixvidor.Avalonia;
+
+/// <summary>
+/// Returned by <see cref="IDialogService.ShowAsync{TView,TInput,TResult}(TInput, DialogOptions?, System.Threading.CancellationToken)"/>
+/// and injected as <see cref="UiContext"/> inside the dialog's own view scope.
+/// </summary>
+/// <example><code>
+/// public sealed class UserEditView(DialogContext dialog) : IContextView&lt;EditUser?, User&gt;
+/// {
+///     private void Save() => dialog.RequestClose(User);
+///     private void Cancel() => dialog.RequestCancel();
+/// }
+///
+/// var result = await _dialogs.ShowAsync&lt;UserEditView, EditUser?, User&gt;(
+///     new EditUser(User), new DialogOptions { Title = "Edit user" });
+/// if (result.Accepted)
+/// {
+///     await _users.SaveAsync(result.Value);
+/// }
+/// </code></example>
+public sealed class DialogContext
+{
+    /// <summary>
+    /// Null until Attach runs. The context is created empty and tied to its session afterwards.
+    /// </summary>
+    private DialogSession? _dialog;
+
+    internal DialogContext()
+    {
+    }
+
+    internal void Attach(DialogSession dialog) => _dialog = dialog;
+
+    /// <summary>
+    /// Every public member resolves the session here, so any use before Attach throws
+    /// InvalidOperationException.
+    /// </summary>
+    private DialogSession Dialog =>
+        _dialog ?? throw new InvalidOperationException("DialogContext is only available inside a dialog's own view scope.");
+
+    public TInput GetInput<TInput>() => ViewInput.GetRequired<TInput>(Dialog.Input);
+
+    public CancellationToken Lifetime => Dialog.Session.Lifetime;
+
+    public BusyState Busy => Dialog.Session.Busy;
+
+    /// <summary>Close the dialog, reporting success without a value.</summary>
+    public void RequestClose() => Dialog.RequestClose(hasResult: false, value: null);
+
+    /// <summary>Close the dialog, reporting success with the provided value.</summary>
+    public void RequestClose<TResult>(TResult value) => Dialog.RequestClose(hasResult: true, value);
+
+    /// <summary>Close the dialog, reporting that the user cancelled.</summary>
+    public void RequestCancel() => Dialog.RequestCancel();
+
+    /// <summary>
+    /// RunAsync hands operation, busy and the token straight to the session, and the returned task
+    /// is the session's.
+    /// </summary>
+    public System.Threading.Tasks.Task RunAsync(
+        Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> operation,
+        BusyState? busy = null,
+        System.Threading.CancellationToken cancellationToken = default) =>
+        Dialog.Session.RunAsync(operation, busy, cancellationToken);
+}
