@@ -1,7 +1,7 @@
 namespace Ixvidor.Avalonia;
 
-using Avalonia.Controls;
-using Avalonia.Reactive;
+using global::Avalonia.Controls;
+using global::Avalonia.Reactive;
 
 using System;
 using System.Globalization;

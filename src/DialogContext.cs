@@ -47,10 +47,10 @@ public sealed class DialogContext
     public BusyState Busy => Dialog.Session.Busy;
 
     /// <summary>Close the dialog, reporting success without a value.</summary>
-    public void RequestClose() => Dialog.RequestClose(hasResult: false, value: null);
+    public void RequestClose() => Dialog.RequestClose(hasValue: false, value: null);
 
     /// <summary>Close the dialog, reporting success with the provided value.</summary>
-    public void RequestClose<TResult>(TResult value) => Dialog.RequestClose(hasResult: true, value);
+    public void RequestClose<TResult>(TResult value) => Dialog.RequestClose(hasValue: true, value);
 
     /// <summary>Close the dialog, reporting that the user cancelled.</summary>
     public void RequestCancel() => Dialog.RequestCancel();

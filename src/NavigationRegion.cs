@@ -133,9 +133,9 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
     public bool CanGoForward => HistoryEnabled && _historyPosition + 1 < _history.Count;
 
     public RegionPage? FindPage<TViewModel>(object? key = null) where TViewModel : class =>
-        FindPage(Owner.ResolveTarget(typeof(TViewModel), target: null, allowViewModelTargetKey: false), key);
+        FindPage(Owner.ResolveTarget(typeof(TViewModel), name: null, allowReserved: false), key);
     public RegionPage? FindPage(string target, object? key = null) =>
-        FindPage(Owner.ResolveTarget(viewModel: null, target, allowViewModelTargetKey: false), key);
+        FindPage(Owner.ResolveTarget(viewModel: null, target, allowReserved: false), key);
 
     private RegionPage? FindPage(ViewRegistration target, object? key)
     {
@@ -155,14 +155,14 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
         object? key = null, object? input = null, bool recordHistory = true, bool replace = false,
         CancellationToken cancellationToken = default) where TViewModel : class =>
         NavigateAsync(
-            Owner.CreateRequest(typeof(TViewModel), target: null, key, input, allowViewModelTargetKey: false),
+            Owner.CreateRequest(typeof(TViewModel), name: null, key, input, allowReserved: false),
             recordHistory, replace, historyPosition: null, waitForReservation: false, cancellationToken);
 
     public Task<NavigationResult> NavigateAsync(
         string target, object? key = null, object? input = null, bool recordHistory = true,
         bool replace = false, CancellationToken cancellationToken = default) =>
         NavigateAsync(
-            Owner.CreateRequest(viewModel: null, target, key, input, allowViewModelTargetKey: false),
+            Owner.CreateRequest(viewModel: null, target, key, input, allowReserved: false),
             recordHistory, replace, historyPosition: null, waitForReservation: false, cancellationToken);
 
     public Task<NavigationResult> ActivateAsync(RegionPage page, CancellationToken cancellationToken = default)
@@ -283,7 +283,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
         await Gate.WaitAsync(token);
         try
         {
-            Owner.VerifyAvailable(allowEnding: false);
+            Owner.VerifyAvailable(allowReserved: false);
             token.ThrowIfCancellationRequested();
             _history.Clear();
             _historyPosition = -1;
@@ -297,7 +297,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
     private void VerifyPage(RegionPage page)
     {
         ArgumentNullException.ThrowIfNull(page);
-        Owner.VerifyAvailable(allowEnding: false);
+        Owner.VerifyAvailable(allowReserved: false);
         if (!ReferenceEquals(page.Region, this) || page.IsClosed)
             throw new InvalidOperationException("The page is not open in this region.");
     }
@@ -353,7 +353,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
 
     private void VerifyOperation()
     {
-        Owner.VerifyAvailable(allowEnding: false);
+        Owner.VerifyAvailable(allowReserved: false);
         // Walks the ambient chain of parent operations. Gate is a non-reentrant SemaphoreSlim(1,
         // 1), so an unfinished operation in this region that awaited another one here would wait
         // for the gate forever.
@@ -401,7 +401,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
         await EnterGateAsync(waitForReservation, token);
         try
         {
-            Owner.VerifyAvailable(allowEnding: false);
+            Owner.VerifyAvailable(allowReserved: false);
             RequireAdapter();
             token.ThrowIfCancellationRequested();
             if (historyPosition is { } movement)
@@ -428,7 +428,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
                 // confirmation is asked.
                 if (closing && !previous.CanClose && replace)
                     return new NavigationResult(false, false, page);
-                reservation = await ViewChangeReservation.AcquireAsync(previous.Session, token);
+                reservation = await ViewChangeReservation.AcquireAsync([previous.Session], token);
                 if (!await reservation.ConfirmAsync(closing, token))
                     return new NavigationResult(false, false, page);
                 // The leaving page is only marked for ending here. It is closed after the commit,
@@ -445,7 +445,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
             }
             else if (request is not null)
             {
-                ViewCallback.VerifyNotEnding(page.Session, null);
+                ViewCallback.VerifyNotEnding([page.Session], null);
             }
             token.ThrowIfCancellationRequested();
             var adapter = RequireAdapter();
@@ -541,6 +541,85 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
         return errors.Count == 0
             ? new NavigationResult(true, true, page)
             : Failure(true, page, errors);
+    }
+
+    private async Task<NavigationResult> CloseCoreAsync(
+        Func<RegionPage[]> select, bool waitForReservation, CancellationToken token)
+    {
+        RegionPage[] pages = [];
+        ViewChangeReservation? reservation = null;
+        var committed = false;
+        var errors = new List<Exception>();
+        await EnterGateAsync(waitForReservation, token);
+        try
+        {
+            Owner.VerifyAvailable(allowReserved: false);
+            token.ThrowIfCancellationRequested();
+            pages = select();
+            if (pages.Length == 0)
+                return new NavigationResult(true, false, Current);
+            // Every close guard of the pages, and of the pages and dialogs inside them, is asked
+            // first; one refusal closes nothing.
+            reservation = await ViewChangeReservation.AcquireAsync(pages.Select(page => page.Session), token);
+            if (!await reservation.ConfirmAsync(closing: true, token))
+                return new NavigationResult(false, false, Current);
+            committed = true;
+            var order = _pages.ToList();
+            var current = Current;
+            foreach (var page in pages) page.IsClosed = true;
+            foreach (var page in pages)
+            {
+                try { _pages.Remove(page); } catch (Exception error) { errors.Add(error); }
+                RemoveHistory(page);
+            }
+            if (current is not null && current.IsClosed)
+            {
+                // The nearest remaining page becomes current, the later one on a tie.
+                var index = order.IndexOf(current);
+                Current = order.Where(page => !page.IsClosed)
+                    .OrderBy(page => Math.Abs(order.IndexOf(page) - index))
+                    .ThenByDescending(order.IndexOf)
+                    .FirstOrDefault();
+                _adapter?.Select(Current!);
+                if (Current is not null) _adapter?.PreparePresentation(Current);
+            }
+            NotifyState();
+        }
+        catch (Exception ex) when (committed || ex is not OperationCanceledException || !token.IsCancellationRequested)
+        {
+            errors.Add(ex);
+        }
+        finally
+        {
+            Gate.Release();
+            if (!committed) { reservation?.Dispose(); reservation = null; }
+        }
+        if (!committed) return Failure(false, Current, errors);
+
+        // The reservation is kept until the closed pages have ended, as in SwitchAsync.
+        try
+        {
+            List<Task> notifications = [];
+            try
+            {
+                notifications = UpdateActivation(Owner.Page?.IsActive ?? true);
+                foreach (var page in pages)
+                {
+                    notifications.Add(page.SetActiveAsync(false));
+                    notifications.AddRange(page.Session.Navigator.UpdateActivation(false));
+                }
+            }
+            catch (Exception error) { errors.Add(error); }
+            try { await EndPagesAsync(pages); }
+            catch (Exception error) { errors.Add(error); }
+            foreach (var task in notifications)
+            {
+                try { await task; }
+                catch (Exception error) { errors.Add(error); }
+            }
+        }
+        finally { reservation?.Dispose(); }
+        return errors.Count == 0 ? new NavigationResult(true, true, Current) : Failure(true, Current, errors);
     }
 
     /// <summary>Updates the activation of every page and returns the pending notifications.</summary>

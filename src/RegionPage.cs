@@ -1,7 +1,7 @@
 namespace Ixvidor.Avalonia;
 
-using Avalonia;
-using Avalonia.Controls;
+using global::Avalonia;
+using global::Avalonia.Controls;
 
 using System;
 using System.Threading;

@@ -1,7 +1,7 @@
 namespace Ixvidor.Avalonia;
 
-using Avalonia.Controls;
-using Avalonia.Styling;
+using global::Avalonia.Controls;
+using global::Avalonia.Styling;
 
 using Ixvidor.Avalonia.Internal;
 

@@ -1,6 +1,6 @@
 namespace Ixvidor.Avalonia;
 
-using Avalonia.Styling;
+using global::Avalonia.Styling;
 
 using System;
 using System.Collections.Generic;

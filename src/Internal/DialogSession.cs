@@ -178,7 +178,7 @@ internal sealed class DialogSession
             }
 
             Session = await ViewSession.CreateAsync(services, registration, Window ?? Surface.Window,
-                beforeActivate: null, dialog: this);
+                page: null, dialog: this);
             // The check is repeated after the await, because cancellation may have come while the
             // view was being created.
             _cancellation.Token.ThrowIfCancellationRequested();
@@ -339,10 +339,10 @@ internal sealed class DialogSession
             if (Ending) return;
             CheckingClose = true;
             _closeCancellation = CancellationTokenSource.CreateLinkedTokenSource(session.Lifetime);
-            using var reservation = await ViewChangeReservation.AcquireAsync(session, _closeCancellation.Token);
+            using var reservation = await ViewChangeReservation.AcquireAsync([session], _closeCancellation.Token);
             // A declined confirmation, such as a dirty prompt that was refused, leaves the dialog
             // open.
-            if (!await reservation.ConfirmAsync(allowDirtyPrompt: true, _closeCancellation.Token)) return;
+            if (!await reservation.ConfirmAsync(closing: true, _closeCancellation.Token)) return;
             _closeCancellation.Token.ThrowIfCancellationRequested();
             // Only the first decision wins, so stopping begins once.
             if (_decision.TrySetResult(result)) session.BeginStopping();

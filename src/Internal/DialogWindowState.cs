@@ -164,7 +164,7 @@ internal sealed class DialogWindowState(Window window)
 			if (element is ComboBox comboBox)
 				comboBox.IsDropDownOpen = false;
 
-			if (element is Avalonia.Controls.Primitives.Popup popup)
+			if (element is global::Avalonia.Controls.Primitives.Popup popup)
 				popup.IsOpen = false;
 
 			element.ContextMenu?.Close();

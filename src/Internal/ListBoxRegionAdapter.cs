@@ -11,6 +11,8 @@ internal sealed partial class ListBoxRegionAdapter : SelectingRegionAdapter
 
     private global::Avalonia.Controls.ListBox _host;
 
+    public ListBoxRegionAdapter(global::Avalonia.Controls.ListBox host) : base(host) => _host = host;
+
     protected override void OnAttached()
     {
         // Both the mode flags and the selection model are checked, since a region maps one

@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Ixvidor.Core;
-using NL = Ixvidor.Avalonia.Internal.DesktopTextResourceKeys;
+using NL = Ixvidor.Avalonia.DesktopTextResourceKeys;
 
 namespace Ixvidor.Avalonia.Internal;
 

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Styling;
-using NL = Ixvidor.Avalonia.Internal.DesktopTextResourceKeys;
+using NL = Ixvidor.Avalonia.DesktopTextResourceKeys;
 
 namespace Ixvidor.Avalonia.Internal;
 

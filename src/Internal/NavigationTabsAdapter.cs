@@ -13,6 +13,8 @@ internal sealed partial class NavigationTabsAdapter : SelectingRegionAdapter
 {
     private NavigationTabs _host;
 
+    public NavigationTabsAdapter(NavigationTabs host) : base(host) => _host = host;
+
     public override void Mount(RegionPage page)
     {
         base.Mount(page);

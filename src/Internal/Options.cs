@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Confio;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using NL = Ixvidor.Avalonia.Internal.DesktopTextResourceKeys;
+using NL = Ixvidor.Avalonia.DesktopTextResourceKeys;
 
 namespace Ixvidor.Avalonia.Internal;
 

@@ -8,6 +8,8 @@ internal sealed partial class TabControlRegionAdapter : SelectingRegionAdapter
 {
     private global::Avalonia.Controls.TabControl _host;
 
+    public TabControlRegionAdapter(global::Avalonia.Controls.TabControl host) : base(host) => _host = host;
+
     protected override void OnAttached()
     {
         base.OnAttached();

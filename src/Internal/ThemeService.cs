@@ -10,7 +10,7 @@ using AvaloniaApp = Avalonia.Application;
 namespace Ixvidor.Avalonia.Internal;
 
 /// <summary>Applies validated theme preferences within the Avalonia UI lifetime.</summary>
-internal sealed class ThemeService(ThemeOptions options, ISettings<ThemeSettings>? settings, ILogger<ThemeService> logger) : IThemeService
+internal sealed class ThemeService(ThemeOptions options, ISettings<ThemeSettings>? settings, ILogger<ThemeService> logger) : IThemeService, IHostedService, IAsyncDisposable
 {
     private readonly SemaphoreSlim _changes = new(1, 1);
     private readonly object _stopLock = new();

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 using Confio;
 using JsonUnmappedMemberHandling = System.Text.Json.Serialization.JsonUnmappedMemberHandling;
 
-namespace Ixvidor.Avalonia.Internal;
+namespace Ixvidor.Avalonia;
 
 /// <summary>User-selected theme preference; <see langword="null"/> follows the application.</summary>
 [SettingsSection("Theme")]

@@ -13,7 +13,7 @@ namespace Ixvidor.Avalonia.Internal
 
     [System.Text.Json.Serialization.JsonSerializable(typeof(global::Ixvidor.Avalonia.ThemeSettings))]
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Text.Json.SourceGeneration", "10.0.14.42308")]
-    internal class ThemeSettingsContext : JsonSerializerContext, ISettingsContext
+    internal class ThemeSettingsContext : JsonSerializerContext, ISettingsContext, IJsonTypeInfoResolver
     {
         /// <summary>
         /// Includes non-public members so that attribute lookups find non-public constructors and

@@ -81,7 +81,7 @@ internal sealed class ViewSession : IAsyncDisposable
             // dialog surface or parent; windows, windowed dialogs and plain content get their own
             // state rooted at this session.
             session.WindowState =
-                view is not Window && dialog?.Window is null && (page is not null || dialog is not null)
+                view is not global::Avalonia.Controls.Window && dialog?.Window is null && (page is not null || dialog is not null)
                     ? dialog?.Surface ?? session.Parent!.WindowState
                     : new DialogWindowState(session.Window) { Root = session };
             session.Window.ClosingBehavior = WindowClosingBehavior.OwnerWindowOnly;
@@ -140,6 +140,10 @@ internal sealed class ViewSession : IAsyncDisposable
                 : Task.FromResult(true),
             true,
             cancellationToken);
+
+    /// <summary>Runs view model code as a callback of this session, as its load does.</summary>
+    internal Task InvokeAsync(Func<Task> callback, bool observeCancellation) =>
+        ViewCallback.InvokeAsync(this, callback, false, observeCancellation ? Lifetime : CancellationToken.None);
 
     public bool IsWithin(ViewSession? ancestor)
     {
