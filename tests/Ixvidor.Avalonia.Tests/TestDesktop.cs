@@ -1,0 +1,94 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Themes.Fluent;
+using Avalonia.VisualTree;
+using Ixvidor.Avalonia.Tests;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TestApp))]
+
+namespace Ixvidor.Avalonia.Tests;
+
+/// <summary>The application type the tests start, on Avalonia's headless platform.</summary>
+public sealed class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public override void Initialize() => Styles.Add(new FluentTheme());
+}
+
+/// <summary>What a test runs inside the main window's LoadAsync.</summary>
+public sealed class Scenario(Func<ShellViewModel, Task> body, bool close)
+{
+    public Func<ShellViewModel, Task> Body { get; } = body;
+    public bool Close { get; } = close;
+    public Exception? Error { get; set; }
+}
+
+/// <summary>
+/// Starts the library through DesktopApplication.Run, as an application's Main does, with a main
+/// window holding one region of each kind, and runs the scenario from its view model.
+/// </summary>
+public static class TestDesktop
+{
+    public static string NewFolder() => Directory.CreateTempSubdirectory("ixvidor-tests-").FullName;
+
+    public static int Run(
+        Func<ShellViewModel, Task> body,
+        Action<IHostApplicationBuilder>? configure = null,
+        bool close = true,
+        string? folder = null)
+    {
+        folder ??= NewFolder();
+        var scenario = new Scenario(body, close);
+        _ = WindowTracker.Windows;
+        // A hung run would block every later test on the UI thread.
+        using var watchdog = new Timer(_ => Environment.FailFast("A desktop test run hung."), null, 60_000, Timeout.Infinite);
+        var code = DesktopApplication.Run<TestApp>(
+            [$"--Ixvidor:SettingsDirectory={folder}", $"--Ixvidor:LogDirectory={folder}"],
+            builder =>
+            {
+                builder.Services.AddSingleton(scenario);
+                builder.Services.AddSingleton<Probe>();
+                builder.Services.AddMainWindow<ShellWindow, ShellViewModel>();
+                builder.Services.AddView<PageView, PageViewModel>("Page");
+                builder.Services.AddView<PageView, OtherPageViewModel>("Other");
+                configure?.Invoke(builder);
+            });
+        if (scenario.Error is { } error)
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        return code;
+    }
+
+    /// <summary>Waits, without blocking the UI thread, until the condition holds.</summary>
+    public static async Task Until(Func<bool> condition, string what = "the condition")
+    {
+        for (var i = 0; i < 500 && !condition(); i++)
+            await Task.Delay(10);
+        if (!condition()) throw new TimeoutException($"Timed out waiting for {what}.");
+    }
+
+    public static T Find<T>(Visual root, Func<T, bool>? match = null) where T : Visual =>
+        root.GetVisualDescendants().OfType<T>().FirstOrDefault(item => match?.Invoke(item) ?? true)
+        ?? throw new InvalidOperationException($"No {typeof(T).Name} found.");
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+}
+
+/// <summary>Tracks the windows opened during a run, as a user sees them.</summary>
+public static class WindowTracker
+{
+    private static readonly List<Window> Open = [];
+
+    static WindowTracker()
+    {
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => Open.Add((Window)sender!));
+        Window.WindowClosedEvent.AddClassHandler(typeof(Window), (sender, _) => Open.Remove((Window)sender!));
+    }
+
+    public static IReadOnlyList<Window> Windows => Open.ToArray();
+}
