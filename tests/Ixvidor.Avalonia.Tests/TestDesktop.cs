@@ -77,6 +77,8 @@ public static class TestDesktop
         ?? throw new InvalidOperationException($"No {typeof(T).Name} found.");
 
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static void Press(Button button) => button.Command!.Execute(button.CommandParameter);
 }
 
 /// <summary>Tracks the windows opened during a run, as a user sees them.</summary>

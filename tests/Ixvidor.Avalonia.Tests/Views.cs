@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Threading;
 
 namespace Ixvidor.Avalonia.Tests;
 
@@ -59,20 +60,27 @@ public sealed class ShellViewModel(
     public IServiceProvider Services { get; } = services;
     public bool AllowClose { get; set; } = true;
 
-    public async Task LoadAsync(CancellationToken cancellationToken)
+    public Task LoadAsync(CancellationToken cancellationToken)
     {
         Probe.Events.Add("shell:load");
-        try
-        {
-            await scenario.Body(this);
-        }
-        catch (Exception error)
-        {
-            scenario.Error = error;
-            AllowClose = true;
-        }
-        if (scenario.Close || scenario.Error is not null)
-            Window.Close();
+        // The scenario runs as user input does, outside the load callback, so requests it queues
+        // do not wait for the load to finish.
+        using (ExecutionContext.SuppressFlow())
+            Dispatcher.UIThread.Post(async () =>
+            {
+                try
+                {
+                    await scenario.Body(this);
+                }
+                catch (Exception error)
+                {
+                    scenario.Error = error;
+                    AllowClose = true;
+                }
+                if (scenario.Close || scenario.Error is not null)
+                    Window.Close();
+            });
+        return Task.CompletedTask;
     }
 
     public Task<bool> CanCloseAsync(CancellationToken cancellationToken) => Task.FromResult(AllowClose);
