@@ -57,6 +57,7 @@ public static class TestDesktop
                 builder.Services.AddMainWindow<ShellWindow, ShellViewModel>();
                 builder.Services.AddView<PageView, PageViewModel>("Page");
                 builder.Services.AddView<PageView, OtherPageViewModel>("Other");
+                builder.Services.AddView<DialogView, DialogViewModel>("Dialog");
                 configure?.Invoke(builder);
             });
         if (scenario.Error is { } error)

@@ -147,9 +147,10 @@ public sealed class DialogView : UserControl
 
 public sealed class DialogViewModel : IViewCloseGuard
 {
-    public DialogViewModel(DialogContext dialog, Probe probe)
+    public DialogViewModel(DialogContext dialog, IDialogService dialogs, Probe probe)
     {
         Dialog = dialog;
+        Dialogs = dialogs;
         Probe = probe;
         probe.Dialogs.Add(this);
         CancelCommand = new Command(() =>
@@ -160,6 +161,7 @@ public sealed class DialogViewModel : IViewCloseGuard
     }
 
     public DialogContext Dialog { get; }
+    public IDialogService Dialogs { get; }
     public Probe Probe { get; }
     public ICommand CancelCommand { get; }
     public bool AllowClose { get; set; } = true;
