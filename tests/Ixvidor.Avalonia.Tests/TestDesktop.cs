@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Ixvidor.Avalonia.Tests;
 using Microsoft.Extensions.DependencyInjection;
@@ -60,6 +61,7 @@ public static class TestDesktop
                 builder.Services.AddView<DialogView, DialogViewModel>("Dialog");
                 configure?.Invoke(builder);
             });
+        WindowTracker.Opened = null;
         if (scenario.Error is { } error)
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
         return code;
@@ -89,9 +91,30 @@ public static class WindowTracker
 
     static WindowTracker()
     {
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) => Open.Add((Window)sender!));
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) =>
+        {
+            Open.Add((Window)sender!);
+            Opened?.Invoke((Window)sender!);
+        });
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (sender, _) => Open.Remove((Window)sender!));
     }
 
     public static IReadOnlyList<Window> Windows => Open.ToArray();
+
+    /// <summary>Runs for each window that opens, as a user who reacts to it.</summary>
+    public static Action<Window>? Opened { get; set; }
+
+    /// <summary>Closes the fatal error dialog as soon as it opens, and records its title.</summary>
+    public static List<string?> CloseErrorDialogs()
+    {
+        var titles = new List<string?>();
+        Opened = window =>
+        {
+            if (window.Title != "Error" || window.Content is DialogMessage)
+                return;
+            titles.Add(window.Title);
+            Dispatcher.UIThread.Post(window.Close);
+        };
+        return titles;
+    }
 }
