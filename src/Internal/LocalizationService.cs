@@ -207,6 +207,9 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 			if (current.Name.Length == 0)
 				break;
 		}
+		var overrideLayers = cultures.Select(item => _overrides.TryGetValue(item.Name, out var values)
+			? values.ToFrozenDictionary(pair => pair.Key, pair => pair.Value.Text, StringComparer.Ordinal)
+			: (IReadOnlyDictionary<string, string>)FrozenDictionary<string, string>.Empty).ToArray();
 		var owners = new Dictionary<string, LocalizationTextSet.Group>(StringComparer.Ordinal);
 		foreach (var source in _sources)
 		{
@@ -222,16 +225,13 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 				foreach (var key in layer.Keys)
 				{
 					// A key may appear in several layers of the same source. It is an error only
-					// when two different sources supply the same key.
-					if (!owners.TryAdd(key, group) && !ReferenceEquals(owners[key], group))
+					// when two different sources supply the same key and no override decides it.
+					if (!owners.TryAdd(key, group) && !ReferenceEquals(owners[key], group) && !overrideLayers.Any(item => item.ContainsKey(key)))
 						throw new InvalidOperationException(
 							$"Localization key '{key}' is owned by both '{owners[key].Source}' and '{source.Description}'. Use an explicit override.");
 				}
 			}
 		}
-		var overrideLayers = cultures.Select(item => _overrides.TryGetValue(item.Name, out var values)
-			? values.ToFrozenDictionary(pair => pair.Key, pair => pair.Value.Text, StringComparer.Ordinal)
-			: (IReadOnlyDictionary<string, string>)FrozenDictionary<string, string>.Empty).ToArray();
 		// An override must replace a key that some source supplies. Unknown override keys fail
 		// preparation instead of being silently ignored.
 		foreach (var layer in overrideLayers)

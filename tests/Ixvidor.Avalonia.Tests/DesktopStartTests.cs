@@ -97,9 +97,7 @@ public sealed class DesktopStartTests
     public void AFailingStartShowsTheFatalErrorDialogLogsTheErrorAndExitsWithNonZero()
     {
         var folder = TestDesktop.NewFolder();
-        var shown = WindowTracker.CloseErrorDialogs();
-        var code = Run(_ => Task.CompletedTask,
-            builder => builder.Services.AddMainWindow<ShellWindow, FailingViewModel>(), folder: folder);
+        var (code, shown) = RunFailing(builder => builder.Services.AddMainWindow<ShellWindow, FailingViewModel>(), folder);
 
         Assert.NotEqual(0, code);
         Assert.Equal(["Error"], shown);
@@ -110,14 +108,14 @@ public sealed class DesktopStartTests
     [AvaloniaFact]
     public void AnUnhandledUiExceptionEndsTheApplicationWithNonZero()
     {
-        WindowTracker.CloseErrorDialogs();
-        var code = Run(_ =>
+        var (code, shown) = RunFailing(null, body: _ =>
         {
             Dispatcher.UIThread.Post(() => throw new InvalidOperationException("unhandled"));
             return Task.CompletedTask;
-        }, close: false);
+        });
 
         Assert.NotEqual(0, code);
+        Assert.Equal(["Error"], shown);
     }
 
     [AvaloniaFact]

@@ -28,6 +28,7 @@ public sealed class Scenario(Func<ShellViewModel, Task> body, bool close)
     public Func<ShellViewModel, Task> Body { get; } = body;
     public bool Close { get; } = close;
     public Exception? Error { get; set; }
+    public bool Ran { get; set; }
 }
 
 /// <summary>
@@ -44,27 +45,48 @@ public static class TestDesktop
         bool close = true,
         string? folder = null)
     {
-        folder ??= NewFolder();
         var scenario = new Scenario(body, close);
-        _ = WindowTracker.Windows;
-        // A hung run would block every later test on the UI thread.
-        using var watchdog = new Timer(_ => Environment.FailFast("A desktop test run hung."), null, 60_000, Timeout.Infinite);
-        var code = DesktopApplication.Run<TestApp>(
-            [$"--Ixvidor:SettingsDirectory={folder}", $"--Ixvidor:LogDirectory={folder}"],
-            builder =>
-            {
-                builder.Services.AddSingleton(scenario);
-                builder.Services.AddSingleton<Probe>();
-                builder.Services.AddMainWindow<ShellWindow, ShellViewModel>();
-                builder.Services.AddView<PageView, PageViewModel>("Page");
-                builder.Services.AddView<PageView, OtherPageViewModel>("Other");
-                builder.Services.AddView<DialogView, DialogViewModel>("Dialog");
-                configure?.Invoke(builder);
-            });
-        WindowTracker.Opened = null;
+        var code = Start(scenario, configure, folder, out _);
         if (scenario.Error is { } error)
             System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        if (!scenario.Ran)
+            throw new InvalidOperationException($"The application did not start (exit code {code}).");
         return code;
+    }
+
+    /// <summary>Runs a start that is expected to fail; returns its exit code and the fatal dialogs shown.</summary>
+    public static (int Code, List<string?> Dialogs) RunFailing(
+        Action<IHostApplicationBuilder>? configure, string? folder = null, Func<ShellViewModel, Task>? body = null)
+    {
+        var code = Start(new Scenario(body ?? (_ => Task.CompletedTask), false), configure, folder, out var dialogs);
+        return (code, dialogs);
+    }
+
+    private static int Start(Scenario scenario, Action<IHostApplicationBuilder>? configure, string? folder, out List<string?> dialogs)
+    {
+        folder ??= NewFolder();
+        dialogs = WindowTracker.CloseErrorDialogs();
+        // A hung run would block every later test on the UI thread.
+        using var watchdog = new Timer(_ => Environment.FailFast("A desktop test run hung."), null, 60_000, Timeout.Infinite);
+        try
+        {
+            return DesktopApplication.Run<TestApp>(
+                [$"--Ixvidor:SettingsDirectory={folder}", $"--Ixvidor:LogDirectory={folder}"],
+                builder =>
+                {
+                    builder.Services.AddSingleton(scenario);
+                    builder.Services.AddSingleton<Probe>();
+                    builder.Services.AddMainWindow<ShellWindow, ShellViewModel>();
+                    builder.Services.AddView<PageView, PageViewModel>("Page");
+                    builder.Services.AddView<PageView, OtherPageViewModel>("Other");
+                    builder.Services.AddView<DialogView, DialogViewModel>("Dialog");
+                    configure?.Invoke(builder);
+                });
+        }
+        finally
+        {
+            WindowTracker.Opened = null;
+        }
     }
 
     /// <summary>Waits, without blocking the UI thread, until the condition holds.</summary>

@@ -70,6 +70,7 @@ public sealed class ShellViewModel(
             {
                 try
                 {
+                    scenario.Ran = true;
                     await scenario.Body(this);
                 }
                 catch (Exception error)
