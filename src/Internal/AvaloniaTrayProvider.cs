@@ -63,6 +63,11 @@ internal sealed class AvaloniaTrayProvider(
             IsVisible = true
         };
         _icon.Clicked += (_, _) => context.ShowMainWindow();
+        // The platform icon exists only while the icon is in the application's tray icons.
+        var application = Application.Current!;
+        if (TrayIcon.GetIcons(application) is not { } icons)
+            TrayIcon.SetIcons(application, icons = new TrayIcons());
+        icons.Add(_icon);
         logger.LogInformation("System tray started.");
         return Task.CompletedTask;
     }
@@ -75,6 +80,8 @@ internal sealed class AvaloniaTrayProvider(
         {
             foreach (var subscription in _textSubscriptions) subscription.Dispose();
             _textSubscriptions.Clear();
+            if (_icon is not null && Application.Current is { } application)
+                TrayIcon.GetIcons(application)?.Remove(_icon);
             _icon?.Dispose();
             _icon = null;
         });

@@ -243,9 +243,9 @@ internal sealed class DesktopSession(
 
     private async Task FailAsync(Exception error, string operation)
     {
+        _errors?.Record(error, operation);
         if (_failed || _ending) return;
         _failed = true;
-        _errors?.Record(error, operation);
         try
         {
             var dialog = FatalErrorDialog.CreateWindow();

@@ -41,8 +41,8 @@ internal sealed class DialogResources : ResourceDictionary
         layer.Children.Add(overlay);
         layer.Children.Add(new DialogFrame(dialog));
         layer.Focusable = true;
-        // Once keeps Tab from leaving the layer in a cycle through its children.
-        KeyboardNavigation.SetTabNavigation(layer, KeyboardNavigationMode.Once);
+        // Cycle keeps Tab inside the layer, going round its children.
+        KeyboardNavigation.SetTabNavigation(layer, KeyboardNavigationMode.Cycle);
         return layer;
     }
 }

@@ -108,14 +108,20 @@ public sealed class DesktopStartTests
     [AvaloniaFact]
     public void AnUnhandledUiExceptionEndsTheApplicationWithNonZero()
     {
-        var (code, shown) = RunFailing(null, body: _ =>
+        var folder = TestDesktop.NewFolder();
+        var (code, shown) = RunFailing(null, folder, _ =>
         {
             Dispatcher.UIThread.Post(() => throw new InvalidOperationException("unhandled"));
+            Dispatcher.UIThread.Post(() => throw new InvalidOperationException("second"));
             return Task.CompletedTask;
         });
 
         Assert.NotEqual(0, code);
         Assert.Equal(["Error"], shown);
+        // Each error is logged, though only the first shows the dialog.
+        var log = string.Join("", Directory.GetFiles(folder, "log-*.txt").Select(File.ReadAllText));
+        Assert.Contains("unhandled", log);
+        Assert.Contains("second", log);
     }
 
     [AvaloniaFact]

@@ -74,6 +74,14 @@ public sealed class DialogTests
             // Escape presses the view's cancel button.
             var escaped = shell.Dialogs.ShowAsync<DialogViewModel>(options: overlay);
             await NextDialog(shell.Probe, 2);
+            // Focus starts in the dialog's view, and Tab goes round the dialog alone.
+            var frame = Find<DialogFrame>(root);
+            Assert.Same(Find<DialogView>(root).Content, shell.Window.FocusManager!.GetFocusedElement());
+            for (var i = 0; i < 4; i++)
+            {
+                shell.Window.KeyPress(Key.Tab, RawInputModifiers.None, PhysicalKey.Tab, null);
+                Assert.Contains(frame, ((Visual)shell.Window.FocusManager.GetFocusedElement()!).GetVisualAncestors());
+            }
             shell.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             Assert.False((await escaped).Accepted);
             Assert.Contains("dialog:cancel-button", shell.Probe.Events);
@@ -174,6 +182,20 @@ public sealed class DialogTests
                 throw new InvalidOperationException("failed");
             });
             await Assert.ThrowsAsync<InvalidOperationException>(() => failing);
+            Assert.False(indicator.IsVisible);
+
+            // A host taken out of the tree and put back shows the indicator again.
+            var host = Find<BusyHost>(shell.Window);
+            var parent = (DialogHost)host.Parent!;
+            parent.Content = null;
+            parent.Content = host;
+            var shownAgain = false;
+            await shell.View.RunAsync(async _ =>
+            {
+                await Task.Yield();
+                shownAgain = indicator.IsVisible;
+            });
+            Assert.True(shownAgain);
             Assert.False(indicator.IsVisible);
         });
     }
