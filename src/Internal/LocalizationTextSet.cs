@@ -59,6 +59,6 @@ internal sealed class LocalizationTextSet
 	/// Describes one registered source, along with its effective culture layers in resolution order.
 	/// </summary>
 	/// <param name="Source">Identifies the source that is authoritative when two sources claim a key.</param>
-	/// <param name="Layers">Contains the neutral-to-specific layers loaded for its registered cultures.</param>
+	/// <param name="Layers">Contains the layers loaded for its registered cultures, the most specific first.</param>
 	internal sealed record Group(string Source, IReadOnlyDictionary<string, string>[] Layers);
 }

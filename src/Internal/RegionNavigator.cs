@@ -77,8 +77,8 @@ internal sealed class RegionNavigator(IServiceProvider services, ILogger<RegionN
 
     public Task<NavigationResult> CloseSelfAsync(CancellationToken cancellationToken = default)
     {
-        // A page is required. When Page is null, RequirePage throws with the window-root message.
-        var page = Page ?? RequirePage();
+        // A page is required, and the scope must be available: RequirePage checks both.
+        var page = RequirePage();
         return page.Region.CloseAsync(page, cancellationToken);
     }
 

@@ -164,16 +164,21 @@ internal sealed class ViewSession : IAsyncDisposable
         // already in the list.
         if (Navigator.Ending) throw new ObjectDisposedException(nameof(ViewContext));
         // The gate keeps the operation from starting until its task is recorded in the list, so a
-        // synchronous throw or fast finish still leaves a tracked task.
+        // synchronous throw or fast finish leaves the list only after it was recorded.
         var start = new TaskCompletionSource();
         Task? task = null;
         async Task Start()
         {
             await start.Task;
-            // Work stops when either the session lifetime or the caller token is cancelled.
-            await using var work = new WorkCancellation(Lifetime, cancellationToken);
-            await (busy ?? Busy).RunAsync(
-                () => operation(work.Token), cancellationToken: work.Token);
+            try
+            {
+                // Work stops when either the session lifetime or the caller token is cancelled.
+                await using var work = new WorkCancellation(Lifetime, cancellationToken);
+                await (busy ?? Busy).RunAsync(
+                    () => operation(work.Token), cancellationToken: work.Token);
+            }
+            // Finished work leaves the list, so it holds only what shutdown still has to wait for.
+            finally { _work.Remove(task!); }
         }
         task = Start();
         _work.Add(task);

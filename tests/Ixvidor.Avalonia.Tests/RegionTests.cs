@@ -142,6 +142,19 @@ public sealed class RegionTests
             Assert.Same(tabs, model.Navigator.GetAncestorRegion("Tabs"));
             Assert.Same(page, model.Navigator.Page);
 
+            // While its close guard is asked, a call from outside that close (a timer, input) may
+            // not close the page again.
+            var outside = ExecutionContext.Capture()!;
+            Exception? refused = null;
+            shell.Probe.AllowClose = _ =>
+            {
+                ExecutionContext.Run(outside, _ => refused = Record.Exception(() => { model.Navigator.CloseSelfAsync(); }), null);
+                return false;
+            };
+            Assert.False((await tabs.CloseAllAsync()).Succeeded);
+            shell.Probe.AllowClose = _ => true;
+            Assert.IsType<InvalidOperationException>(refused);
+
             model.Navigator.Root.RequestNavigate<OtherPageViewModel>("Tabs", key: "b");
             await Until(() => tabs.Pages.Count == 2, "the requested page");
             Assert.Equal("b", tabs.Current!.Key);
