@@ -45,8 +45,8 @@ public sealed class DialogFrame : ContentControl
 
         // The text goes into this control's own resources under the same key, so the template's
         // lookup resolves it here.
-        dialog.ObserveText("Ixvidor.DesktopText.CloseDialogText", text =>
-            Resources["Ixvidor.DesktopText.CloseDialogText"] = text);
+        dialog.ObserveText(DesktopTextResourceKeys.CloseDialogText, text =>
+            Resources[DesktopTextResourceKeys.CloseDialogText] = text);
     }
 
     public string Title => _title;

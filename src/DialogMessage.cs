@@ -52,7 +52,7 @@ public sealed class DialogMessage : TemplatedControl
 
         // Captions for all four choices are copied into local resources whatever Buttons is, so
         // any button layout finds its keys.
-        foreach (var key in new[] { "Ixvidor.DesktopText.AcceptText", "Ixvidor.DesktopText.CancelText", "Ixvidor.DesktopText.YesText", "Ixvidor.DesktopText.NoText" })
+        foreach (var key in new[] { DesktopTextResourceKeys.AcceptText, DesktopTextResourceKeys.CancelText, DesktopTextResourceKeys.YesText, DesktopTextResourceKeys.NoText })
         {
             dialog.ObserveText(key, text => Resources[key] = text);
         }

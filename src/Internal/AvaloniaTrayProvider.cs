@@ -41,18 +41,18 @@ internal sealed class AvaloniaTrayProvider(
                 "Set TrayOptions.Icon or the main window Icon before enabling the tray.");
         var menu = new NativeMenu();
         var open = new NativeMenuItem(DesktopTextResourceKeys.Get(
-            window, "Ixvidor.DesktopText.TrayOpenText"));
+            window, DesktopTextResourceKeys.TrayOpenText));
         // Menu headers follow resource changes; the subscriptions are kept so disposal can release
         // them.
         _textSubscriptions.Add(DesktopTextResourceKeys.Observe(
-            window, "Ixvidor.DesktopText.TrayOpenText", text => open.Header = text));
+            window, DesktopTextResourceKeys.TrayOpenText, text => open.Header = text));
         open.Click += (_, _) => context.ShowMainWindow();
         menu.Add(open);
         menu.Add(new NativeMenuItemSeparator());
         var exit = new NativeMenuItem(DesktopTextResourceKeys.Get(
-            window, "Ixvidor.DesktopText.TrayExitText"));
+            window, DesktopTextResourceKeys.TrayExitText));
         _textSubscriptions.Add(DesktopTextResourceKeys.Observe(
-            window, "Ixvidor.DesktopText.TrayExitText", text => exit.Header = text));
+            window, DesktopTextResourceKeys.TrayExitText, text => exit.Header = text));
         exit.Click += (_, _) => context.RequestShutdown();
         menu.Add(exit);
         _icon = new()

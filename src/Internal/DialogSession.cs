@@ -91,9 +91,9 @@ internal sealed class DialogSession
     public Task Closing => _closeTask ?? Task.CompletedTask;
     private string TitleKey => Kind switch
     {
-        DialogKind.Confirmation => "Ixvidor.DesktopText.ConfirmTitle",
-        DialogKind.Error => "Ixvidor.DesktopText.ErrorTitle",
-        _ => "Ixvidor.DesktopText.DialogTitle",
+        DialogKind.Confirmation => DesktopTextResourceKeys.ConfirmTitle,
+        DialogKind.Error => DesktopTextResourceKeys.ErrorTitle,
+        _ => DesktopTextResourceKeys.DialogTitle,
     };
     /// <summary>
     /// An explicit option title wins over a custom window title, and only the localized fallback

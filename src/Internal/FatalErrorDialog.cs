@@ -22,10 +22,10 @@ internal static class FatalErrorDialog
         };
         // Text comes from resources looked up through the dialog itself, so keys resolve against
         // the window's own resource scope.
-        dialog.Title = DesktopTextResourceKeys.Get(dialog, "Ixvidor.DesktopText.ErrorTitle");
+        dialog.Title = DesktopTextResourceKeys.Get(dialog, DesktopTextResourceKeys.ErrorTitle);
         var dismiss = new Button
         {
-            Content = DesktopTextResourceKeys.Get(dialog, "Ixvidor.DesktopText.AcceptText"),
+            Content = DesktopTextResourceKeys.Get(dialog, DesktopTextResourceKeys.AcceptText),
             MinWidth = 80,
             HorizontalAlignment = HorizontalAlignment.Right,
             IsDefault = true,
@@ -42,7 +42,7 @@ internal static class FatalErrorDialog
             {
                 new TextBlock
                 {
-                    Text = DesktopTextResourceKeys.Get(dialog, "Ixvidor.DesktopText.UnhandledErrorMessage"),
+                    Text = DesktopTextResourceKeys.Get(dialog, DesktopTextResourceKeys.UnhandledErrorMessage),
                     TextWrapping = TextWrapping.Wrap
                 },
                 dismiss

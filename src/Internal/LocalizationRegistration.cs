@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Ixvidor.Core;
-using NL = Ixvidor.Avalonia.DesktopTextResourceKeys;
 
 namespace Ixvidor.Avalonia.Internal;
 
@@ -28,7 +27,7 @@ internal static class LocalizationRegistration
         // service through GetServices.
         builder.Services.AddSingleton(new LocalizationSourceRegistration(
             "Ixvidor.Avalonia: DesktopTexts",
-            _ => new ResxLocalizationSource(NL.Defaults)));
+            _ => new ResxLocalizationSource(DesktopTextResourceKeys.Defaults)));
         // TryAdd keeps a service registered earlier; the lifetime below then drives that one
         // instead.
         builder.Services.TryAddSingleton<ILocalizationService>(services => new LocalizationService(

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Styling;
-using NL = Ixvidor.Avalonia.DesktopTextResourceKeys;
 
 namespace Ixvidor.Avalonia.Internal;
 
@@ -56,9 +55,9 @@ internal sealed class LocalizationResources : ResourceProvider, IDisposable
     {
         // Every built-in key must resolve through the service or the defaults; a missing one
         // throws instead of leaving a hole.
-        foreach (var key in NL.All)
+        foreach (var key in DesktopTextResourceKeys.All)
             _desktopTexts[key] = service.TryGetText(key, out var value) ? value :
-                NL.Defaults.GetString(key, service.Culture) ??
+                DesktopTextResourceKeys.Defaults.GetString(key, service.Culture) ??
                 throw new InvalidOperationException($"The built-in desktop text resource '{key}' was not found.");
     }
 

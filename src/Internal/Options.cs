@@ -6,7 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Confio;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using NL = Ixvidor.Avalonia.DesktopTextResourceKeys;
 
 namespace Ixvidor.Avalonia.Internal;
 

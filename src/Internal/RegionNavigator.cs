@@ -271,13 +271,13 @@ internal sealed class RegionNavigator(IServiceProvider services, ILogger<RegionN
             // A failed result reports its error only while the scope is alive. Cancellation and
             // disposal during Ending are taken as a normal shutdown.
             if ((await action(origin.Session.Lifetime)).Error is { } error && !origin.Ending)
-                await origin.ReportFailureAsync(error, origin.Session.Lifetime, "Ixvidor.DesktopText.NavigationFailureMessage");
+                await origin.ReportFailureAsync(error, origin.Session.Lifetime, DesktopTextResourceKeys.NavigationFailureMessage);
         }
         catch (OperationCanceledException) when (origin.Ending) { }
         catch (ObjectDisposedException) when (origin.Ending) { }
         catch (Exception error)
         {
-            if (!origin.Ending) await origin.ReportFailureAsync(error, origin.Session!.Lifetime, "Ixvidor.DesktopText.NavigationFailureMessage");
+            if (!origin.Ending) await origin.ReportFailureAsync(error, origin.Session!.Lifetime, DesktopTextResourceKeys.NavigationFailureMessage);
         }
         finally
         {
@@ -344,13 +344,13 @@ internal sealed class RegionNavigator(IServiceProvider services, ILogger<RegionN
     }
 
     internal Task ReportLoadFailureAsync(Exception error, CancellationToken cancellationToken)
-        => ReportFailureAsync(error, cancellationToken, "Ixvidor.DesktopText.ViewLoadFailureMessage");
+        => ReportFailureAsync(error, cancellationToken, DesktopTextResourceKeys.ViewLoadFailureMessage);
 
     internal Task ReportCloseFailureAsync(Exception error, CancellationToken cancellationToken)
-        => ReportFailureAsync(error, cancellationToken, "Ixvidor.DesktopText.CloseCheckFailureMessage");
+        => ReportFailureAsync(error, cancellationToken, DesktopTextResourceKeys.CloseCheckFailureMessage);
 
     private async Task ReportFailureAsync(Exception error, CancellationToken cancellationToken,
-        string resource = "Ixvidor.DesktopText.NavigationFailureMessage")
+        string resource = DesktopTextResourceKeys.NavigationFailureMessage)
     {
         Record(error, "View navigation failed");
         try

@@ -25,7 +25,7 @@ internal sealed partial class TabControlRegionAdapter : SelectingRegionAdapter
 
         // When a tab-specific template is supplied, it takes precedence.
         if (tab.HeaderTemplate is null &&
-            _host.TryFindResource("Ixvidor.NavigationPageHeaderTemplate", out var template) &&
+            _host.TryFindResource(NavigationResources.PageHeaderTemplateKey, out var template) &&
             template is IDataTemplate navigationTemplate)
         {
             tab.SetCurrentValue(TabItem.HeaderTemplateProperty, navigationTemplate);
