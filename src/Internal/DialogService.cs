@@ -151,20 +151,20 @@ internal sealed class DialogService(
         var cancellation = blocking ? context!.Cancellation : default;
         if (!session.Window.IsVisible || (!blocking && !session.View.IsEffectivelyVisible))
             throw new InvalidOperationException("The dialog owner is not visible.");
-        ViewRegistration? window = null;
+        ViewRegistration? view = null;
         if (viewModel is not null)
         {
             var matches = services.GetServices<ViewRegistration>()
-                .Where(pair => pair.ViewModelType == viewModel
-                    && (options.ViewName is null || pair.Name == options.ViewName))
+                .Where(registration => registration.ViewModelType == viewModel
+                    && (options.ViewName is null || registration.Name == options.ViewName))
                 .ToArray();
             if (matches.Length != 1)
                 throw new InvalidOperationException(
                     matches.Length == 0
                         ? $"Dialog ViewModel '{viewModel}' is not registered with the requested view name."
                         : $"Dialog ViewModel '{viewModel}' has multiple views. Specify DialogOptions.ViewName.");
-            window = matches[0];
-            if (typeof(global::Avalonia.Controls.Window).IsAssignableFrom(window.ViewType))
+            view = matches[0];
+            if (typeof(global::Avalonia.Controls.Window).IsAssignableFrom(view.ViewType))
                 throw new InvalidOperationException(
                     "A dialog view must be content, not a Window. Configure the window shell separately.");
         }
@@ -239,12 +239,12 @@ internal sealed class DialogService(
             cancellation);
         // Built-in messages have no registered view; the input is the message string and buttons
         // is set on every message path.
-        window ??= DialogMessages.CreateRegistration(
+        view ??= DialogMessages.CreateRegistration(
             dialogSession,
             (string)input!,
             buttons!.Value,
             messageResource);
-        outcome =  await dialogSession.OpenAsync(window);
+        outcome =  await dialogSession.OpenAsync(view);
         return outcome;
     }
 }

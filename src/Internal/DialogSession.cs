@@ -311,8 +311,8 @@ internal sealed class DialogSession
     {
         // A request made within this session's UI callback first waits for that callback to
         // finish.
-        var callback = ViewCallback.Current is { } callback0 && callback0.Session.IsWithin(Session!)
-            ? callback0.Finished : null;
+        var callback = ViewCallback.Current is { } current && current.Session.IsWithin(Session!)
+            ? current.Finished : null;
         // The post runs without the caller's ExecutionContext, so ambient state such as the
         // current callback does not flow into the close.
         using (System.Threading.ExecutionContext.SuppressFlow())

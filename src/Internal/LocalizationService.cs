@@ -324,9 +324,9 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 				return loaded;
 			try
 			{
-				var loadedByFile = await source.LoadAsync(culture, cancellationToken);
+				var texts = await source.LoadAsync(culture, cancellationToken);
 				var materialized = new Dictionary<string, string>(StringComparer.Ordinal);
-				foreach (var (key, text) in loadedByFile)
+				foreach (var (key, text) in texts)
 				{
 					ArgumentException.ThrowIfNullOrWhiteSpace(key);
 					ArgumentNullException.ThrowIfNull(text);

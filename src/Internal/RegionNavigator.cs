@@ -143,7 +143,7 @@ internal sealed class RegionNavigator(IServiceProvider services, ILogger<RegionN
         // given.
         if (viewModel is null) ArgumentException.ThrowIfNullOrWhiteSpace(name);
         var matches = services.GetServices<ViewRegistration>()
-            .Where(pair => viewModel is not null ? pair.ViewModelType == viewModel : pair.Name == name)
+            .Where(registration => viewModel is not null ? registration.ViewModelType == viewModel : registration.Name == name)
             .ToArray();
         // Zero or several matches both fail. A view-model bound to two views has to be reached by
         // its registered name.

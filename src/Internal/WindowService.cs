@@ -151,7 +151,7 @@ internal sealed class WindowService(IServiceProvider services, DesktopSession de
     private ViewRegistration ResolveTarget(Type viewModelType, string? name)
     {
         var matches = services.GetServices<ViewRegistration>()
-            .Where(pair => pair.ViewModelType == viewModelType && (name is null || pair.Name == name))
+            .Where(registration => registration.ViewModelType == viewModelType && (name is null || registration.Name == name))
             .ToArray();
         // With no name, every view for the type matches, so a type with several views needs
         // ViewName.
