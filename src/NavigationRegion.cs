@@ -646,8 +646,7 @@ public sealed partial class NavigationRegion : INotifyPropertyChanged
         {
             try
             {
-                var adapter = _adapter;
-                adapter?.Select(Current);
+                _adapter?.Select(Current);
             }
             catch (Exception ex) { errors.Add(ex); }
         }

@@ -92,7 +92,7 @@ public static class Region
         => Connect((Control)sender!);
 
     private static void OnDetached(object? sender, VisualTreeAttachmentEventArgs args)
-        => ((Control)sender!).GetValue(AttachedRegionProperty)?.DetachHost(((Control)sender!));
+        => ((Control)sender!).GetValue(AttachedRegionProperty)?.DetachHost((Control)sender!);
 
     private static void Connect(Control control)
     {

@@ -222,7 +222,6 @@ internal sealed class DialogService(
             if (host?.Target is null || !host.IsEffectivelyVisible || host.Owner.Navigator.Ending)
                 throw new InvalidOperationException("Overlay presentation requires a visible, attached DialogHost.");
         }
-        DialogOutcome outcome;
         windows.VerifyAvailable(session, host, blocking);
         var dialogSession = new DialogSession(
             services,
@@ -244,7 +243,6 @@ internal sealed class DialogService(
             (string)input!,
             buttons!.Value,
             messageResource);
-        outcome =  await dialogSession.OpenAsync(view);
-        return outcome;
+        return await dialogSession.OpenAsync(view);
     }
 }

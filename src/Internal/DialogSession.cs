@@ -209,8 +209,8 @@ internal sealed class DialogSession
         if (Session is not null)
         {
             // The view is disabled first, so nothing can be entered while loading stops.
-            try{((InputElement)Session.View).IsEnabled=false;await Session.StopLoadingAsync();}
-            catch(Exception e){cleanupFailures.Add(e);}
+            try { Session.View.IsEnabled = false; await Session.StopLoadingAsync(); }
+            catch (Exception e) { cleanupFailures.Add(e); }
         }
         // Cleanup waits for an in-flight close check and for its cancellation before tearing down
         // what they use.

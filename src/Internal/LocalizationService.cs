@@ -101,8 +101,7 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 			// The subscription is made before the first read, so a change that lands between the
 			// read and the commit still queues a refresh.
 			_subscription = _settings?.OnChange(_ => QueueRefresh());
-			var initial = await PreparePreferenceAsync(cancellationToken);
-			var target = initial;
+			var target = await PreparePreferenceAsync(cancellationToken);
 			await Dispatcher.UIThread.InvokeAsync(() =>
 			{
 				cancellationToken.ThrowIfCancellationRequested();

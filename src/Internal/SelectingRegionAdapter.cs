@@ -38,7 +38,7 @@ internal abstract class SelectingRegionAdapter : RegionAdapter
         _owned = true;
         // Setting at Animation priority overrides styles and local values without replacing them;
         // disposing the handle restores the control's own setting.
-        _autoScrollOverride = ((AvaloniaObject)Control).SetValue(
+        _autoScrollOverride = Control.SetValue(
             SelectingItemsControl.AutoScrollToSelectedItemProperty, false, BindingPriority.Animation);
         Control.SelectionChanged += OnSelectionChanged;
         Control.ContainerPrepared += OnContainerPrepared;

@@ -201,13 +201,11 @@ internal sealed class ThemeService(ThemeOptions options, ISettings<ThemeSettings
 
     public Task StopAsync(CancellationToken cancellationToken)
     {
-        Task task;
         lock (_stopLock)
         {
             // Every caller shares one stop task; cancellation only ends that caller's wait, not
             // the stop itself.
-            task = _stopTask ??= StopCoreAsync();
-            return task.WaitAsync(cancellationToken);
+            return (_stopTask ??= StopCoreAsync()).WaitAsync(cancellationToken);
         }
     }
 

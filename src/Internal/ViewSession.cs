@@ -220,8 +220,7 @@ internal sealed class ViewSession : IAsyncDisposable
                     false,
                     CancellationToken.None);
             _loadCancellation.Token.ThrowIfCancellationRequested();
-            var viewModel = _viewModel;
-            if (viewModel is IViewLoad load)
+            if (_viewModel is IViewLoad load)
                 await ViewCallback.InvokeAsync(
                     this,
                     () => load.LoadAsync(_loadCancellation.Token),
