@@ -59,9 +59,9 @@ public sealed class DialogContext
     /// RunAsync hands operation, busy and the token straight to the session, and the returned task
     /// is the session's.
     /// </summary>
-    public System.Threading.Tasks.Task RunAsync(
-        Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> operation,
+    public Task RunAsync(
+        Func<CancellationToken, Task> operation,
         BusyState? busy = null,
-        System.Threading.CancellationToken cancellationToken = default) =>
+        CancellationToken cancellationToken = default) =>
         Dialog.Session.RunAsync(operation, busy, cancellationToken);
 }

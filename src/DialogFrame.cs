@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Ixvidor.Avalonia.Internal;
@@ -18,8 +19,8 @@ public sealed class DialogFrame : ContentControl
         AvaloniaProperty.RegisterDirect<DialogFrame, DialogKind>(
             nameof(Kind), static control => control.Kind);
 
-    public static readonly DirectProperty<DialogFrame, System.Windows.Input.ICommand?> CloseCommandProperty =
-        AvaloniaProperty.RegisterDirect<DialogFrame, System.Windows.Input.ICommand?>(
+    public static readonly DirectProperty<DialogFrame, ICommand?> CloseCommandProperty =
+        AvaloniaProperty.RegisterDirect<DialogFrame, ICommand?>(
             nameof(CloseCommand), static control => control.CloseCommand);
 
     private readonly DialogSession? _dialog;
@@ -51,5 +52,5 @@ public sealed class DialogFrame : ContentControl
 
     public string Title => _title;
     public DialogKind Kind { get; }
-    public System.Windows.Input.ICommand? CloseCommand { get; }
+    public ICommand? CloseCommand { get; }
 }

@@ -1,3 +1,4 @@
+using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls.Primitives;
 using Ixvidor.Avalonia.Internal;
@@ -18,8 +19,8 @@ public sealed class DialogMessage : TemplatedControl
         AvaloniaProperty.RegisterDirect<DialogMessage, DialogButtons>(
             nameof(Buttons), static control => control.Buttons);
 
-    public static readonly DirectProperty<DialogMessage, System.Windows.Input.ICommand?> ChooseCommandProperty =
-        AvaloniaProperty.RegisterDirect<DialogMessage, System.Windows.Input.ICommand?>(
+    public static readonly DirectProperty<DialogMessage, ICommand?> ChooseCommandProperty =
+        AvaloniaProperty.RegisterDirect<DialogMessage, ICommand?>(
             nameof(ChooseCommand), static control => control.ChooseCommand);
 
     private readonly DialogSession? _dialog;
@@ -60,7 +61,7 @@ public sealed class DialogMessage : TemplatedControl
 
     public string Message => _message;
     public DialogButtons Buttons { get; }
-    public System.Windows.Input.ICommand? ChooseCommand { get; }
+    public ICommand? ChooseCommand { get; }
 
     /// <summary>
     /// Cancel is always allowed. YesNoCancel admits Yes and No, and any other Buttons value admits

@@ -30,7 +30,7 @@ public sealed class LocalizedTextExtension
     /// Gets the optional formatting arguments.
     /// </summary>
     [global::Avalonia.Metadata.Content]
-    public System.Collections.Generic.IList<object> Arguments { get; } = new System.Collections.Generic.List<object>();
+    public IList<object> Arguments { get; } = new List<object>();
 
     /// <summary>
     /// Builds a one-way multi-binding whose values are: the key, a resource-change tick, then each
@@ -76,7 +76,7 @@ public sealed class LocalizedTextExtension
 
     private sealed class TextConverter(IResourceHost target) : IMultiValueConverter
     {
-        public object? Convert(System.Collections.Generic.IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
+        public object? Convert(IList<object?> values, Type targetType, object? parameter, CultureInfo culture)
         {
             // Any unset input, or a key that did not resolve to a string, leaves the target unset
             // instead of showing partial text.

@@ -180,7 +180,7 @@ public static class Region
 /// </summary>
 public abstract class RegionAdapter
 {
-    private global::Avalonia.Controls.Control? _host;
+    private Control? _host;
 
     internal bool IsAttached => Region != null;
 

@@ -4,6 +4,7 @@ using global::Avalonia.Styling;
 
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 
 /// <summary>
 /// Configures desktop theme registration and persistence.
@@ -123,7 +124,7 @@ public sealed class ThemeOptions
 
         // Raised as a validation error, so a bad stored value is reported as invalid
         // configuration.
-        throw new System.ComponentModel.DataAnnotations.ValidationException(
+        throw new ValidationException(
             "Theme:Variant must identify a built-in or explicitly registered theme.");
     }
 

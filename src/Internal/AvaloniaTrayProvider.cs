@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
 
@@ -33,7 +34,7 @@ internal sealed class AvaloniaTrayProvider(
         // needs to live while the icon is built.
         if (configured is not null)
         {
-            using var stream = global::Avalonia.Platform.AssetLoader.Open(configured);
+            using var stream = AssetLoader.Open(configured);
             icon = new WindowIcon(stream);
         }
         if (icon is null)

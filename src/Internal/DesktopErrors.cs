@@ -121,7 +121,7 @@ public void OnLoggingFailed(
         object? sender,
         LoggingFailureKind kind,
         string message,
-        System.Collections.Generic.IReadOnlyCollection<LogEvent>? events,
+        IReadOnlyCollection<LogEvent>? events,
         Exception? exception)
     {
         // Serilog may report a failure with no exception; the null-forgiving operator passes that

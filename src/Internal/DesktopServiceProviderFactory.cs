@@ -17,7 +17,7 @@ internal sealed class DesktopServiceProviderFactory : IServiceProviderFactory<IS
 
 	public IServiceCollection CreateBuilder(IServiceCollection services) => services;
 
-	public System.IServiceProvider CreateServiceProvider(IServiceCollection services)
+	public IServiceProvider CreateServiceProvider(IServiceCollection services)
 	{
 		// The built provider is kept so DisposeFailedBuildAsync can dispose it if startup fails
 		// later.
@@ -59,6 +59,6 @@ internal sealed class DesktopServiceProviderFactory : IServiceProviderFactory<IS
 /// </summary>
 internal sealed class DesktopHostLifetime : IHostLifetime
 {
-	public Task WaitForStartAsync(System.Threading.CancellationToken cancellationToken) => Task.CompletedTask;
-	public Task StopAsync(System.Threading.CancellationToken cancellationToken) => Task.CompletedTask;
+	public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+	public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

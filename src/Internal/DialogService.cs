@@ -3,13 +3,15 @@ using System.Linq;
 
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using Avalonia.Controls;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
 namespace Ixvidor.Avalonia.Internal;
 
-internal sealed class DialogCommand(Action<object?> execute, Func<object?, bool>? canExecute = null) : System.Windows.Input.ICommand
+internal sealed class DialogCommand(Action<object?> execute, Func<object?, bool>? canExecute = null) : ICommand
 {
     /// <summary>
     /// Empty accessors mean CanExecute is never re-queried; the predicate must stay stable for the
@@ -164,7 +166,7 @@ internal sealed class DialogService(
                         ? $"Dialog ViewModel '{viewModel}' is not registered with the requested view name."
                         : $"Dialog ViewModel '{viewModel}' has multiple views. Specify DialogOptions.ViewName.");
             view = matches[0];
-            if (typeof(global::Avalonia.Controls.Window).IsAssignableFrom(view.ViewType))
+            if (typeof(Window).IsAssignableFrom(view.ViewType))
                 throw new InvalidOperationException(
                     "A dialog view must be content, not a Window. Configure the window shell separately.");
         }

@@ -1,5 +1,7 @@
 using Avalonia.Automation.Peers;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -188,7 +190,7 @@ internal sealed class DialogSession
                 Window.ShowDialog(Surface.Window);
                 // Animation priority outranks local values, so the owner stays disabled until this
                 // override is disposed, whatever else sets IsEnabled.
-                _ownerBlock = Surface.Window.SetValue(InputElement.IsEnabledProperty, false, global::Avalonia.Data.BindingPriority.Animation);
+                _ownerBlock = Surface.Window.SetValue(InputElement.IsEnabledProperty, false, BindingPriority.Animation);
             }
             else
                 Host!.Mount(this);
@@ -315,7 +317,7 @@ internal sealed class DialogSession
             ? current.Finished : null;
         // The post runs without the caller's ExecutionContext, so ambient state such as the
         // current callback does not flow into the close.
-        using (System.Threading.ExecutionContext.SuppressFlow())
+        using (ExecutionContext.SuppressFlow())
             Dispatcher.UIThread.Post(() =>
             {
                 // Duplicate requests during the navigation-reservation wait, even under
@@ -400,7 +402,7 @@ internal sealed class DialogSession
             var cancel = session.View.GetVisualDescendants().Prepend(session.View).OfType<Button>().FirstOrDefault(
                 candidate => candidate.IsCancel && candidate.IsEffectivelyVisible && candidate.IsEffectivelyEnabled);
             if (cancel is null) { RequestCancel(); return; }
-            if (ControlAutomationPeer.CreatePeerForElement(cancel) is not global::Avalonia.Automation.Provider.IInvokeProvider invoke)
+            if (ControlAutomationPeer.CreatePeerForElement(cancel) is not IInvokeProvider invoke)
                 throw new InvalidOperationException("A dialog cancel button must expose IInvokeProvider through its automation peer.");
             invoke.Invoke();
         }

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 
@@ -164,7 +165,7 @@ internal sealed class DialogWindowState(Window window)
 			if (element is ComboBox comboBox)
 				comboBox.IsDropDownOpen = false;
 
-			if (element is global::Avalonia.Controls.Primitives.Popup popup)
+			if (element is Popup popup)
 				popup.IsOpen = false;
 
 			element.ContextMenu?.Close();

@@ -9,9 +9,9 @@ internal sealed partial class ListBoxRegionAdapter : SelectingRegionAdapter
     private static readonly IDataTemplate PageTemplate =
         new FuncDataTemplate<RegionPage>((page, _) => page?.View);
 
-    private global::Avalonia.Controls.ListBox _host;
+    private ListBox _host;
 
-    public ListBoxRegionAdapter(global::Avalonia.Controls.ListBox host) : base(host) => _host = host;
+    public ListBoxRegionAdapter(ListBox host) : base(host) => _host = host;
 
     protected override void OnAttached()
     {

@@ -6,9 +6,9 @@ namespace Ixvidor.Avalonia.Internal;
 
 internal sealed partial class TabControlRegionAdapter : SelectingRegionAdapter
 {
-    private global::Avalonia.Controls.TabControl _host;
+    private TabControl _host;
 
-    public TabControlRegionAdapter(global::Avalonia.Controls.TabControl host) : base(host) => _host = host;
+    public TabControlRegionAdapter(TabControl host) : base(host) => _host = host;
 
     protected override void OnAttached()
     {

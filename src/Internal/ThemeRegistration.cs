@@ -1,3 +1,4 @@
+using Confio;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
@@ -25,7 +26,7 @@ internal static class ThemeRegistration
         builder.Services.TryAddSingleton<IThemeService>(
             services => new ThemeService(
                 options,
-                options.PersistSelection ? services.GetRequiredService<Confio.ISettings<ThemeSettings>>() : null,
+                options.PersistSelection ? services.GetRequiredService<ISettings<ThemeSettings>>() : null,
                 services.GetRequiredService<ILogger<ThemeService>>()));
         builder.Services.AddHostedService<ThemeLifetime>();
     }

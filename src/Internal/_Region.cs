@@ -6,7 +6,7 @@ namespace Ixvidor.Avalonia.Internal;
 /// <summary>
 /// Adapts one visible-view lifetime to a host that is visible all the time.
 /// </summary>
-internal sealed class ContentRegionAdapter(ContentControl control) : PanelRegionAdapter(new global::Avalonia.Controls.Panel())
+internal sealed class ContentRegionAdapter(ContentControl control) : PanelRegionAdapter(new Panel())
 {
 	protected override void OnAttached()
 	{
