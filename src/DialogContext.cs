@@ -3,17 +3,17 @@ using Ixvidor.Avalonia.Internal;
 namespace Ixvidor.Avalonia;
 
 /// <summary>
-/// Returned by <see cref="IDialogService.ShowAsync{TView,TInput,TResult}(TInput, DialogOptions?, System.Threading.CancellationToken)"/>
-/// and injected as <see cref="UiContext"/> inside the dialog's own view scope.
+/// Returned by <see cref="IDialogService.ShowAsync{TViewModel,TResult}(object?, DialogOptions?, CancellationToken)"/>
+/// and injected as <see cref="DialogContext"/> inside the dialog's own view scope.
 /// </summary>
 /// <example><code>
-/// public sealed class UserEditView(DialogContext dialog) : IContextView&lt;EditUser?, User&gt;
+/// public sealed class UserEditViewModel(DialogContext dialog)
 /// {
 ///     private void Save() => dialog.RequestClose(User);
 ///     private void Cancel() => dialog.RequestCancel();
 /// }
 ///
-/// var result = await _dialogs.ShowAsync&lt;UserEditView, EditUser?, User&gt;(
+/// var result = await _dialogs.ShowAsync&lt;UserEditViewModel, User&gt;(
 ///     new EditUser(User), new DialogOptions { Title = "Edit user" });
 /// if (result.Accepted)
 /// {

@@ -2,14 +2,14 @@ namespace Ixvidor.Avalonia;
 
 /// <summary>
 /// Overrides applied when showing a dialog, consumed by
-/// <see cref="IDialogService.ShowAsync{TView,TInput,TResult}(TInput, DialogOptions?, System.Threading.CancellationToken)"/>
+/// <see cref="IDialogService.ShowAsync{TViewModel,TResult}(object?, DialogOptions?, CancellationToken)"/>
 /// and its non-generic counterpart.
 /// </summary>
 /// <example><code>
 /// var options = new DialogOptions
 /// {
 ///     Title = "Edit user",
-///     Presentation = DialogPresentation.Centered,
+///     Presentation = DialogPresentation.Overlay,
 /// };
 /// </code></example>
 public sealed record DialogOptions

@@ -2,12 +2,12 @@ namespace Ixvidor.Avalonia;
 
 /// <summary>
 /// The outcome of a dialog that produces no value, returned by
-/// <see cref="IDialogService.ShowAsync{TView,TInput}(TInput, DialogOptions?, System.Threading.CancellationToken)"/>.
+/// <see cref="IDialogService.ShowAsync{TViewModel}(object?, DialogOptions?, CancellationToken)"/>.
 /// </summary>
 /// <example><code>
 /// using Ixvidor.Avalonia;
 ///
-/// var result = await dialogs.ShowAsync&lt;UserEditView, EditUser?&gt;(new EditUser(User));
+/// var result = await dialogs.ShowAsync&lt;UserEditViewModel&gt;(new EditUser(User));
 /// if (result.Accepted)
 /// {
 ///     await SaveUserAsync();
@@ -17,10 +17,10 @@ public readonly record struct DialogResult(bool Accepted);
 
 /// <summary>
 /// The outcome of a dialog that produces a value, returned by
-/// <see cref="IDialogService.ShowAsync{TView,TInput,TResult}(TInput, DialogOptions?, System.Threading.CancellationToken)"/>.
+/// <see cref="IDialogService.ShowAsync{TViewModel,TResult}(object?, DialogOptions?, CancellationToken)"/>.
 /// </summary>
 /// <example><code>
-/// var result = await dialogs.ShowAsync&lt;UserEditView, EditUser?, User&gt;(new EditUser(User));
+/// var result = await dialogs.ShowAsync&lt;UserEditViewModel, User&gt;(new EditUser(User));
 /// var saved = result.Accepted ? result.Value : null;
 /// </code></example>
 public readonly struct DialogResult<TResult>

@@ -122,8 +122,8 @@ public sealed class RegionPage : AvaloniaObject
 
     /// <summary>
     /// Gets or sets whether a user-facing tabbed shell may expose a close button for this page. Navigation
-    /// requests can still close the page. Most shells should use <see cref="NavigationRetention.Exclusive"/> and
-    /// delegate tab closing to <see cref="IRegionNavigator.CloseCurrentAsync"/>; this property remains a lighter
+    /// requests can still close the page. Most shells should use <see cref="NavigationRetention.RemoveOnLeave"/> and
+    /// delegate tab closing to <see cref="RegionNavigationExtensions.CloseCurrentAsync"/>; this property remains a lighter
     /// presentation hint for views that implement additional shell behavior.
     /// </summary>
     public bool CanClose
