@@ -15,10 +15,10 @@ namespace Ixvidor.Avalonia.Internal;
 [JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
 internal sealed class LocalizationSettings : IValidatableSettings
 {
-	/// <summary>用户偏好的 UI 文化；未保存时使用应用预设。</summary>
+	/// <summary>The user's preferred UI culture; when none is saved, the application's default applies.</summary>
 	public string? Culture { get; set; }
 
-	/// <summary>验证用户保存的文化名称。</summary>
+	/// <summary>Validates the culture name the user saved.</summary>
 	public void Validate()
 	{
 		if (Culture is not null)
@@ -43,7 +43,7 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 	private int _refreshQueued;
 	private volatile bool _started, _stopping;
 
-	/// <summary>创建本地化运行时服务，随后由主机的生命周期服务负责启动与关闭。</summary>
+	/// <summary>Creates the localization runtime service; the host's lifetime service then starts and stops it.</summary>
 	public LocalizationService(
 		LocalizationOptions options,
 		IEnumerable<LocalizationSourceRegistration> sources,
@@ -73,16 +73,16 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 		}
 	}
 
-	/// <summary>当前 UI 文化。</summary>
+	/// <summary>The current UI culture.</summary>
 	public CultureInfo Culture => Volatile.Read(ref _texts)?.Culture ?? _defaultCulture;
 
-	/// <summary>应用可启用的 UI 文化列表。</summary>
+	/// <summary>The UI cultures the application offers.</summary>
 	public IReadOnlyList<CultureInfo> AvailableCultures { get; }
 
 	/// <inheritdoc />
 	public event PropertyChangedEventHandler? PropertyChanged;
 
-	/// <summary>在 UI 线程安全读取当前文化与回退链共同确定的文本。</summary>
+	/// <summary>Reads, safely on the UI thread, the text that the current culture and its fallback chain determine.</summary>
 	public bool TryGetText(string key, [NotNullWhen(true)] out string? text)
 	{
 		ArgumentException.ThrowIfNullOrWhiteSpace(key);
@@ -120,11 +120,11 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 		}
 	}
 
-	/// <summary>切换到指定文化并保存偏好，已经发生的变化不会被静默回滚。</summary>
+	/// <summary>Switches to the given culture and saves the preference; a change that has already happened is not silently rolled back.</summary>
 	public Task SetAsync(string culture, CancellationToken cancellationToken = default) =>
 		ChangeAsync(LocalizationOptions.ParseCulture(culture), false, cancellationToken);
 
-	/// <summary>删除用户偏好并恢复应用预设文化。</summary>
+	/// <summary>Removes the user's preference and restores the application's default culture.</summary>
 	public Task ResetAsync(CancellationToken cancellationToken = default) =>
 		ChangeAsync(_defaultCulture, true, cancellationToken);
 
@@ -175,8 +175,8 @@ internal sealed class LocalizationService : ILocalizationService, IHostedLifecyc
 		}
 	}
 
-	// 读取用户偏好并准备对应文本；若准备期间偏好发生变化，则重新准备，
-	// 直到准备所依据的偏好与当前保存的偏好一致。
+	// Reads the user's preference and prepares its texts. If the preference changes meanwhile,
+	// they are prepared again until the preference they were prepared for is the one saved.
 	private async Task<LocalizationTextSet> PreparePreferenceAsync(CancellationToken cancellationToken)
 	{
 		while (true)
