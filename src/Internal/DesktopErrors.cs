@@ -15,7 +15,7 @@ internal sealed class DesktopErrors(Action<Exception> onUiFailure) : IDisposable
     public ILogger? Logger { get; set; }
 
     /// <summary>Attaches process and dispatcher observers.</summary>
-public void Attach()
+    public void Attach()
     {
         Dispatcher.UIThread.UnhandledException += OnUiException;
         TaskScheduler.UnobservedTaskException += OnUnobservedTask;
@@ -25,7 +25,7 @@ public void Attach()
     /// <summary>Records an exception for one desktop operation.</summary>
     /// <param name="error">The exception to record.</param>
     /// <param name="operation">A concise description of the failed operation.</param>
-public void Record(Exception error, string operation)
+    public void Record(Exception error, string operation)
     {
         if (Logger is { } logger)
         {
@@ -88,7 +88,7 @@ internal sealed class EmergencyLog : ILoggingFailureListener
     /// <summary>Writes one failure to the temporary diagnostic file and standard error.</summary>
     /// <param name="error">The exception to write. This value is required.</param>
     /// <param name="operation">A concise description of the failed operation.</param>
-public static void Write(Exception error, string operation)
+    public static void Write(Exception error, string operation)
     {
         // Built before any I/O so the same text reaches both the file and standard error.
         var message = $"{DateTimeOffset.Now:O} {operation}{Environment.NewLine}{error}{Environment.NewLine}";
@@ -117,7 +117,7 @@ public static void Write(Exception error, string operation)
     /// <param name="message">The Serilog failure message.</param>
     /// <param name="events">The log event, when one is available.</param>
     /// <param name="exception">The failure exception, when one is available.</param>
-public void OnLoggingFailed(
+    public void OnLoggingFailed(
         object? sender,
         LoggingFailureKind kind,
         string message,
